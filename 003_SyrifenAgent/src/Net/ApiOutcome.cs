@@ -1,0 +1,20 @@
+using System.Net.Http.Headers;
+
+namespace Syrifen.Agent.Net
+{
+    /// <summary>
+    /// Ok is 0, so an unset value reads as Ok.
+    /// </summary>
+    public enum ApiOutcome
+    {
+        Ok,
+        NoContent,
+        Unauthorized,
+        Gone,
+        Throttled,
+        BadRequest,
+        NotFound,
+        NotConfigured,
+        Failed,
+    }
+}
