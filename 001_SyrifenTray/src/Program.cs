@@ -175,7 +175,7 @@ public sealed class TrayContext : ApplicationContext
             using var doc = JsonDocument.Parse(File.ReadAllText(PolicyFile));
             // Only a JSON literal false turns the check off. The string "false", 0 or a missing
             // property all leave it allowed.
-            return !(doc.RootElement.TryGetProperty("AllowUpdateCheck", out var v) && v.ValueKind == JsonValueKind.False);
+            return !(doc.RootElement.TryGetProperty("allowTrayUpdateCheck", out var v) && v.ValueKind == JsonValueKind.False);
         }
         catch { return true; }   // missing or unreadable -> allowed
     }
@@ -220,4 +220,10 @@ public sealed class TrayContext : ApplicationContext
         _scheduleForm.BringToFront();
         _scheduleForm.Activate();
     }
+}
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main() => Application.Run(new TrayContext());
 }

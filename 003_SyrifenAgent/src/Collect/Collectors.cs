@@ -610,7 +610,7 @@ public sealed class Collectors
         List<PatchInv>? list;
         // A search that outlives 20 minutes is abandoned here. The thread itself is not stopped.
         try { list = await Compat.WithTimeout(tcs.Task, TimeSpan.FromMinutes(20), ct); }
-        catch (TimeoutException)
+        catch (System.TimeoutException)
         {
             _log.LogWarning("Patches: Windows Update search exceeded 20 minutes; not sent.");
             return;

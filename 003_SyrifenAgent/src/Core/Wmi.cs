@@ -42,7 +42,7 @@ public static class Wmi
             var query = new ObjectQuery(wql);
             // A forward-only, non-rewindable result can be walked only once, so it is copied into
             // a list below.
-            var searcherOptions = new EnumerationOptions
+            var searcherOptions = new System.Management.EnumerationOptions
             {
                 Timeout = timeout,
                 ReturnImmediately = true,

@@ -325,7 +325,7 @@ public sealed class ActivityWatcher
     }
 
     /// <summary>Invariant-formatted XPath query: locale cannot change it.</summary>
-    private static EventLogReader Reader(string channel, string ids, long after)
+    internal static EventLogReader Reader(string channel, string ids, long after)
     {
         const long SevenDaysMs = 7L * 24 * 3600 * 1000;
         // With a bookmark, only records strictly after it are read. With none (first run, legacy
@@ -486,7 +486,7 @@ public sealed class ActivityWatcher
             _networkSent.Remove(k);
     }
 
-    private static List<string?> Props(EventRecord rec)
+    internal static List<string?> Props(EventRecord rec)
     {
         var list = new List<string?>();
         // A failure partway through keeps the properties read so far. At returns null for
@@ -535,11 +535,14 @@ public sealed class ActivityWatcher
     /// The common NTSTATUS codes, because a raw 0xc000006d is not something an MSP can
     /// act on, and "bad username or password" covers what it covers.
     /// </summary>
-    private static string Reason(string? subStatus, string? status)
+    internal static string Reason(string? subStatus, string? status)
     {
-        // SubStatus is used unless it is null or exactly "0x0". "0xc000006a" gives "Wrong
-        // password". An unlisted "0xABC" gives "Failed (0xabc)".
-        var code = (subStatus is null or "0x0" ? status : subStatus)?.Trim().ToUpperInvariant() ?? "";
+        // The event hands both codes over as int, so decimal text becomes "0x" and lower-case hex
+        // first. SubStatus is used unless it is null or exactly "0x0". "0xc000006a" (-1073741718)
+        // gives "Wrong password". An unlisted "0xABC" gives "Failed (0xabc)".
+        static string? Hex(string? s) => int.TryParse(s, out var n) ? "0x" + n.ToString("x") : s;
+        subStatus = Hex(subStatus);
+        var code = (subStatus is null or "0x0" ? Hex(status) : subStatus)?.Trim().ToUpperInvariant() ?? "";
         return code switch
         {
             "0XC000006A" => "Wrong password",

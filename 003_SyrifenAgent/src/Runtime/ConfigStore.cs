@@ -149,7 +149,7 @@ public sealed class ConfigStore
         if (remote == null)
         {
             // Server hasn't configured this module yet — collect at the built-in cadence.
-            return new ModuleSetting(IsEnabled: true, fallback, null);
+            return new ModuleSetting(Enabled: true, fallback, null);
         }
 
         // 1) Start from the server's intended interval.

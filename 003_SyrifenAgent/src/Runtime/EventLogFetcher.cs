@@ -94,7 +94,7 @@ public sealed class EventLogFetcher
             var r = await _api.PostRawAsync("v1/agent/eventlog", body, stop).ConfigureAwait(false);
             // These outcomes end the retries at once. Any other outcome waits 10, 20 and then 30
             // seconds after attempts 1, 2 and 3.
-            if (r.Outcome is ApiOutcome.Ok or ApiOutcome.Gone || r.Outcome is ApiOutcome.Unauthorized or ApiOutcome.Forbidden or ApiOutcome.HttpError or ApiOutcome.Refused)
+            if (r.Outcome is ApiOutcome.Ok or ApiOutcome.Gone || r.Outcome is ApiOutcome.Unauthorized or ApiOutcome.BadRequest or ApiOutcome.NotFound)
             {
                 MarkDone(req.RequestId);
                 return;

@@ -213,7 +213,7 @@ internal sealed class LiveSampler : IDisposable
         var perf = NativeSystem.Performance();
         snap.Cpu = CpuStatic();
         snap.Cpu.Utilization = _cpuNow;
-        (snap.Cpu.SpeedMhz, var liveBase) = NativeSystem.CpuClock();
+        (var liveBase, snap.Cpu.SpeedMhz) = NativeSystem.CpuClock();
         // The live base clock only fills in when the cached read gave none; a cached value is
         // never overwritten.
         snap.Cpu.BaseMhz ??= liveBase;
@@ -350,7 +350,7 @@ internal sealed class LiveSampler : IDisposable
             var cpu = new LiveCpu
             {
                 Name = NativeSystem.CpuName(),
-                BaseMhz = NativeSystem.CpuClock().Item2,
+                BaseMhz = NativeSystem.CpuClock().maxMhz,
                 Sockets = topo?.Sockets ?? 1,
                 Cores = topo?.Cores ?? _logical,
                 LogicalProcessors = topo?.Logical ?? _logical,

@@ -39,7 +39,7 @@ public sealed class StatusFile
                 DataSafe = false,
                 UpdatedUtc = DateTime.UtcNow
             };
-            var bytes = JsonSerializer.SerializeToUtf8Bytes(snapshot, new JsonSerializerOptions { WriteIndented = true });
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(snapshot, new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
             // A failed write still leaves State and Detail updated in memory.
             try { AgentPaths.WriteAtomic(AgentPaths.StatusFile, bytes); } catch { /* non-critical */ }
         }
