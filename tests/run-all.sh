@@ -12,3 +12,5 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 dotnet build Syrifen.sln
 dotnet test tests/Syrifen.Agent.Tests --no-build
+xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+  tests/Syrifen.Tray.Tests/bin/Debug/net48/Syrifen.Tray.Tests.dll -noappdomain

@@ -29,8 +29,10 @@ app.MapPost("/v1/agent/live", async Task<IResult> (HttpContext ctx) => state.Liv
 app.MapPost("/v1/agent/rotate-key", state.RotateKey);
 app.MapGet("/v1/agent/update", (HttpContext ctx, string? version, string? flavor) => state.Update(ctx, version, flavor));
 app.MapGet("/v1/agent/update/package/{file}", (HttpContext ctx, string file) => state.Package(ctx, file));
+// An upload body that is not JSON is refused, as an unreadable enrolment or heartbeat is.
 app.MapPost("/v1/agent/{kind}", async Task<IResult> (HttpContext ctx, string kind) =>
-    uploads.Contains(kind) ? state.Upload(ctx, kind, await Body(ctx.Request), true) : Results.NotFound());
+    !uploads.Contains(kind) ? Results.NotFound()
+    : await Body(ctx.Request) is var body && IsJson(body) ? state.Upload(ctx, kind, body, true) : Results.BadRequest("body is not JSON"));
 
 app.Lifetime.ApplicationStarted.Register(() =>
     Console.WriteLine($"Syrifen console stand-in listening on {string.Join(" ", app.Urls)} (data {data})"));
@@ -40,6 +42,12 @@ static async Task<T?> Read<T>(HttpRequest req)
 {
     try { return await JsonSerializer.DeserializeAsync<T>(req.Body, AgentProtocol.Json); }
     catch (JsonException) { return default; }
+}
+
+static bool IsJson(byte[] body)
+{
+    try { JsonDocument.Parse(body).Dispose(); return true; }
+    catch (JsonException) { return false; }
 }
 
 static async Task<byte[]> Body(HttpRequest req)

@@ -165,9 +165,7 @@ internal sealed class TestConsole : IDisposable
         _listener.Close();
         if (_savedSettings is not null) { Directory.CreateDirectory(AgentPaths.Root); File.WriteAllBytes(AgentPaths.SettingsFile, _savedSettings); }
         else File.Delete(AgentPaths.SettingsFile);
-        // The data folder (and Syrifen/ above it) goes again only when this made it and it is empty.
-        if (_madeRoot)
-            foreach (var dir in new[] { AgentPaths.Root, Path.GetDirectoryName(AgentPaths.Root)! })
-                if (!Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
+        // The data folder goes again when this made it.
+        if (_madeRoot) AgentRun.Clean();
     }
 }

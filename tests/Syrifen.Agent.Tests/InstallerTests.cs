@@ -27,6 +27,7 @@ public sealed class InstallerTests : IDisposable
         if (!path.StartsWith(stubs + ":")) Environment.SetEnvironmentVariable("PATH", stubs + ":" + path);
         Environment.SetEnvironmentVariable("SC_STATE_DIR", _sc);
         foreach (var (f, bytes) in _saved) if (bytes is not null) File.Delete(f);
+        AgentPaths.EnsureCreated();
     }
 
     public void Dispose()
@@ -34,7 +35,7 @@ public sealed class InstallerTests : IDisposable
         Sc("stop"); Sc("delete");
         Environment.SetEnvironmentVariable("SC_STATE_DIR", null);
         Directory.Delete(_sc, true);
-        if (!_rootExisted) { Directory.Delete(AgentPaths.Root, true); return; }
+        if (!_rootExisted) { AgentRun.Clean(); return; }
         foreach (var (f, bytes) in _saved)
             if (bytes is null) File.Delete(f); else File.WriteAllBytes(f, bytes);
     }
