@@ -62,10 +62,9 @@ public sealed class EventAuditor
         var after = _bookmarks.GetValueOrDefault(log);
         try
         {
-            var from = WatchRecord.Start(log, after);
-            var records = WatchRecord.Read(log, ids, from);
+            var records = WatchRecord.Read(log, ids, after);
             batch.Rows.AddRange(Rows(records, name));
-            return WatchRecord.Bookmark(from, records);
+            return WatchRecord.Bookmark(after, records);
         }
         catch (Exception ex)
         {

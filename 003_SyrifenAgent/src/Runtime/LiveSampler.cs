@@ -213,10 +213,7 @@ internal sealed class LiveSampler : IDisposable
         var perf = NativeSystem.Performance();
         snap.Cpu = CpuStatic();
         snap.Cpu.Utilization = _cpuNow;
-        (var liveBase, snap.Cpu.SpeedMhz) = NativeSystem.CpuClock();
-        // The live base clock only fills in when the cached read gave none; a cached value is
-        // never overwritten.
-        snap.Cpu.BaseMhz ??= liveBase;
+        Clock(snap.Cpu, NativeSystem.CpuClock());
         if (perf is not null)
         {
             snap.Cpu.Processes = perf.Processes;
@@ -256,6 +253,15 @@ internal sealed class LiveSampler : IDisposable
         snap.Gpus = _gpuLast;
         if (_notes.Count > 0) snap.Notes = new List<string>(_notes);
         return snap;
+    }
+
+    /// <summary>Frame's clocks from CpuClock's (rated, current) pair.</summary>
+    internal static void Clock(LiveCpu cpu, (int? maxMhz, int? currentMhz) clock)
+    {
+        (var liveBase, cpu.SpeedMhz) = clock;
+        // The live base clock only fills in when the cached read gave none; a cached value is
+        // never overwritten.
+        cpu.BaseMhz ??= liveBase;
     }
 
     private Dictionary<int, SessionRow> SafeSessions()

@@ -53,7 +53,7 @@ public sealed class ThreatSentinel
 
     private void Pass(int floodAt)
     {
-        var after = WatchRecord.Start("Security", _bookmark);
+        var after = _bookmark;
         var records = WatchRecord.Read("Security", Ids, after);
         var incidents = Detect(records, floodAt, _clock.UtcNow);
         if (incidents.Count > 0)
@@ -151,19 +151,6 @@ internal sealed record WatchRecord(string Log, int Id, long? RecordId, DateTime 
     /// <summary>The highest record number seen; never moves backwards from <paramref name="after"/>.</summary>
     internal static long Bookmark(long after, IEnumerable<WatchRecord> records) =>
         records.Aggregate(after, (b, r) => r.RecordId is long id ? Math.Max(b, id) : b);
-
-    /// <summary>
-    /// Clearing a log starts its record numbers again, so a bookmark past the newest record would
-    /// hide everything after the clear: read from the start window instead.
-    /// </summary>
-    internal static long Start(string log, long after)
-    {
-        if (after <= 0) return after;
-        using var session = new EventLogSession();
-        var info = session.GetLogInformation(log, PathType.LogName);
-        var newest = (info.OldestRecordNumber ?? 0) + (info.RecordCount ?? 0) - 1;
-        return newest < after ? 0 : after;
-    }
 
     /// <summary>Records after the bookmark (with none, ActivityWatcher's 7-day window), oldest first.</summary>
     internal static List<WatchRecord> Read(string log, string ids, long after)
