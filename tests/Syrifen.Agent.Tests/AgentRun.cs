@@ -17,6 +17,8 @@ namespace Syrifen.Agent.Tests;
 public sealed class AgentRun : IAsyncDisposable
 {
     public const string Token = "T-test-1";
+    /// <summary>The console's module list: beats every 30 s, the shortest the agent allows.</summary>
+    public static readonly object[] Modules = [new { moduleKey = "HeartbeatModule", isEnabled = true, intervalSeconds = 30 }];
     public string ConsoleData { get; } = Directory.CreateTempSubdirectory("syrifen-console-").FullName;
     public string ServerUrl { get; private set; } = "";
     readonly Process _console;
@@ -64,13 +66,22 @@ public sealed class AgentRun : IAsyncDisposable
     public void SetConsole(object json) =>
         File.WriteAllText(Path.Combine(ConsoleData, "console.json"), json as string ?? JsonSerializer.Serialize(json));
 
+    /// <summary>Starts the agent; a first run finds config.json as an earlier pull left it, so beats come 30 s apart from the first on.</summary>
     public async Task StartAgentAsync()
     {
         AgentPaths.EnsureCreated();
+        if (!File.Exists(AgentPaths.ConfigFile))
+            AgentPaths.WriteAtomic(AgentPaths.ConfigFile, JsonSerializer.SerializeToUtf8Bytes(new { configHash = "seed", modules = Modules }));
+        _host = BuildHost();
+        await _host.StartAsync();
+    }
+
+    /// <summary>The host as Program builds it.</summary>
+    public static IHost BuildHost()
+    {
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = AppContext.BaseDirectory });
         AgentComposition.Configure(builder.Services, builder.Logging);
-        _host = builder.Build();
-        await _host.StartAsync();
+        return builder.Build();
     }
 
     public async Task StopAgentAsync()
@@ -101,6 +112,8 @@ public sealed class AgentRun : IAsyncDisposable
         var dir = Path.Combine(ConsoleData, kind);
         return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.json").Order().Select(File.ReadAllText).ToArray() : [];
     }
+
+    public static string? State() => Status()?["state"]?.GetValue<string>();
 
     public static JsonNode? Status() => File.Exists(AgentPaths.StatusFile) ? JsonNode.Parse(File.ReadAllText(AgentPaths.StatusFile)) : null;
 

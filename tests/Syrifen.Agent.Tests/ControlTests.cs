@@ -9,26 +9,16 @@ namespace Syrifen.Agent.Tests;
 /// and how the agent regains an identity, through AgentHost as the program joins it.</summary>
 public class ControlTests
 {
-    static readonly object[] Modules = [new { moduleKey = "HeartbeatModule", isEnabled = true, intervalSeconds = 30 }];
-
     static object Console(Dictionary<string, object>? agents = null, int retryAfter = 0) => new
     {
         tokens = new[] { AgentRun.Token },
         retryAfterSeconds = retryAfter,
         agents = agents ?? new Dictionary<string, object>(),
-        configuration = new { modules = Modules }
+        configuration = new { modules = AgentRun.Modules }
     };
 
-    // config.json as an earlier run left it, so even the first beats come 30 s apart.
-    static Task StartAsync(AgentRun run)
-    {
-        AgentPaths.WriteAtomic(AgentPaths.ConfigFile, JsonSerializer.SerializeToUtf8Bytes(new { modules = Modules }));
-        return run.StartAgentAsync();
-    }
-
-    static string? State() => AgentRun.Status()?["state"]?.GetValue<string>();
     static DateTime? LastBeat() => AgentRun.Status()?["lastHeartbeatUtc"]?.GetValue<DateTime>();
-    static Task<bool> StateAsync(string state, int seconds = 45) => AgentRun.WaitAsync(() => State() == state, seconds);
+    static Task<bool> StateAsync(string state, int seconds = 45) => AgentRun.WaitAsync(() => AgentRun.State() == state, seconds);
     static JsonArray Agents(AgentRun run) => JsonNode.Parse(File.ReadAllText(Path.Combine(run.ConsoleData, "agents.json")))!.AsArray();
     static string[] Pending(AgentRun run, string kind) => run.Service<Outbox>().Pending().Where(f => Outbox.KindOf(f) == kind).ToArray();
 
@@ -46,7 +36,7 @@ public class ControlTests
     {
         // Retry-After holds every upload, so the outbox shows what the pause kept.
         await using var run = AgentRun.Start(Console(new() { ["*"] = new { paused = new { reason = "disk audit" } } }, retryAfter: 600));
-        await StartAsync(run);
+        await run.StartAgentAsync();
         var outbox = run.Service<Outbox>();
         outbox.Enqueue("tel", "queued", "{}"u8.ToArray());
         outbox.Enqueue("inc", "queued", "{}"u8.ToArray());
@@ -68,7 +58,7 @@ public class ControlTests
     public async Task Quarantine_shows_in_status_and_holds_jobs()
     {
         await using var run = AgentRun.Start(Console(new() { ["*"] = new { quarantined = true, jobs = new[] { "ping.now" } } }));
-        await StartAsync(run);
+        await run.StartAgentAsync();
         Assert.True(await StateAsync("quarantined"), AgentRun.AgentLog());
         await Task.Delay(3000);
         Assert.Empty(run.Stored("jobresults"));
@@ -79,7 +69,7 @@ public class ControlTests
     public async Task Rotated_key_is_stored_and_beats_go_on_with_it()
     {
         await using var run = AgentRun.Start(Console(new() { ["*"] = new { rotateKey = 1 } }));
-        await StartAsync(run);
+        await run.StartAgentAsync();
         Assert.True(await AgentRun.WaitAsync(() => Identity.Load() is not null, 10));
         var first = Identity.Load()!.Key;
 
@@ -88,7 +78,7 @@ public class ControlTests
         // The console keeps one key per agent: the new one.
         Assert.Equal(Identity.Load()!.Key, Agents(run)[0]!["key"]!.GetValue<string>());
         Assert.True(await AgentRun.WaitAsync(() => LastBeat() > rotated, 45), AgentRun.AgentLog());
-        Assert.Equal("running", State());
+        Assert.Equal("running", AgentRun.State());
     }
 
     [Fact]
@@ -99,7 +89,7 @@ public class ControlTests
         // be made to forget one): every beat and upload is answered 401.
         var stale = new Identity { AgentId = Guid.NewGuid(), Key = new string('A', 64) };
         stale.Save();
-        await StartAsync(run);
+        await run.StartAgentAsync();
         run.Service<Outbox>().Enqueue("tel", "queued", "{}"u8.ToArray());
 
         Assert.True(await AgentRun.WaitAsync(() => Identity.Load()?.AgentId is { } id && id != stale.AgentId, 75), AgentRun.AgentLog());
@@ -111,7 +101,7 @@ public class ControlTests
     public async Task Retired_machine_registers_anew_after_a_reinstall_and_holds_uploads_while_retired()
     {
         await using var run = AgentRun.Start(Console());
-        await StartAsync(run);
+        await run.StartAgentAsync();
         Assert.True(await AgentRun.WaitAsync(() => Identity.Load() is not null, 10));
         var old = Identity.Load()!.AgentId;
         Dictionary<string, object> Retired(Guid id, bool yes) => new() { [id.ToString()] = new { retired = yes } };
@@ -120,7 +110,7 @@ public class ControlTests
         run.SetConsole(Console(Retired(old, true)));
         run.Install(AgentRun.Token);
         File.SetLastWriteTimeUtc(AgentPaths.IdentityFile, DateTime.UtcNow.AddMinutes(-2));
-        Assert.True(await AgentRun.WaitAsync(() => Identity.Load()?.AgentId is { } id && id != old && State() == "running", 45), AgentRun.AgentLog());
+        Assert.True(await AgentRun.WaitAsync(() => Identity.Load()?.AgentId is { } id && id != old && AgentRun.State() == "running", 45), AgentRun.AgentLog());
         var renewed = Identity.Load()!.AgentId;
         Assert.Equal(2, Agents(run).Count);
 
@@ -133,7 +123,7 @@ public class ControlTests
         // (which may be 5 min away when an upload saw the 410 first).
         run.Service<Outbox>().Enqueue("tel", "held", "{\"marker\":\"held-while-retired\"}"u8.ToArray());
         run.SetConsole(Console(Retired(renewed, false)));
-        var restored = await AgentRun.WaitAsync(() => State() == "running", 35);
+        var restored = await AgentRun.WaitAsync(() => AgentRun.State() == "running", 35);
         var beat = LastBeat();
         if (restored) await AgentRun.WaitAsync(() => StoredAt(run, "telemetry", "held-while-retired") is not null, 30);
         var at = StoredAt(run, "telemetry", "held-while-retired");

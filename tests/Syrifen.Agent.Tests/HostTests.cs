@@ -10,7 +10,7 @@ public class HostTests
     {
         tokens = new[] { AgentRun.Token },
         agents = new Dictionary<string, object> { ["*"] = agent ?? new { } },
-        configuration = new { modules = new[] { new { moduleKey = "HeartbeatModule", isEnabled = true, intervalSeconds = 30 } } }
+        configuration = new { modules = AgentRun.Modules }
     };
 
     [Fact]
@@ -18,7 +18,7 @@ public class HostTests
     {
         await using var run = AgentRun.Start(Console());
         await run.StartAgentAsync();
-        Assert.True(await AgentRun.WaitAsync(() => AgentRun.Status()?["state"]?.GetValue<string>() == "running", 60), AgentRun.AgentLog());
+        Assert.True(await AgentRun.WaitAsync(() => AgentRun.State() == "running", 60), AgentRun.AgentLog());
         var id = Identity.Load();
         Assert.NotNull(id);
         Assert.Contains(id!.AgentId.ToString(), File.ReadAllText(Path.Combine(run.ConsoleData, "agents.json")));

@@ -12,20 +12,16 @@ namespace Syrifen.Agent.Tests;
 /// through the agent's own composition.</summary>
 public class JobsTests
 {
-    static readonly object[] Modules = [new { moduleKey = "HeartbeatModule", isEnabled = true, intervalSeconds = 30 }];
-
     static object Console(object agent, object? update = null) => new
     {
         tokens = new[] { AgentRun.Token },
         agents = new Dictionary<string, object> { ["*"] = agent },
-        configuration = new { modules = Modules, update }
+        configuration = new { modules = AgentRun.Modules, update }
     };
 
-    // Seeded as after an earlier pull, so beats come every 30 s from the first one on (not 60 s until the first pull).
     static async Task<AgentRun> StartAsync(object agent)
     {
         var run = AgentRun.Start(Console(agent));
-        AgentPaths.WriteAtomic(AgentPaths.ConfigFile, JsonSerializer.SerializeToUtf8Bytes(new { configHash = "seed", modules = Modules }));
         await run.StartAgentAsync();
         return run;
     }

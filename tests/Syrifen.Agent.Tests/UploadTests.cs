@@ -22,19 +22,16 @@ public class UploadTests
     {
         tokens = new[] { AgentRun.Token },
         agents = new Dictionary<string, object> { ["*"] = agent ?? new { } },
-        configuration = new { modules = new[] { new { moduleKey = "HeartbeatModule", isEnabled = true, intervalSeconds = 30 } } }
+        configuration = new { modules = AgentRun.Modules }
     };
 
-    static string State() => AgentRun.Status()?["state"]?.GetValue<string>() ?? "";
 
     static int Incidents(AgentRun run, string kind) => run.Stored("incidents").Count(b => b.Contains($"\"{kind}\""));
 
     // A run that ends without a stop, as a killed process does: started (its session recorded), then dropped.
     static async Task KilledRunAsync(Action<IServiceProvider>? during = null)
     {
-        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = AppContext.BaseDirectory });
-        AgentComposition.Configure(builder.Services, builder.Logging);
-        using var host = builder.Build();
+        using var host = AgentRun.BuildHost();
         await host.StartAsync();
         Assert.True(await AgentRun.WaitAsync(() => File.Exists(SessionFile), 20));
         during?.Invoke(host.Services);
@@ -61,7 +58,7 @@ public class UploadTests
     {
         await using var run = AgentRun.Start(Console(new { retired = true }));
         await run.StartAgentAsync();
-        Assert.True(await AgentRun.WaitAsync(() => State() == "decommissioned", 45), AgentRun.AgentLog());
+        Assert.True(await AgentRun.WaitAsync(() => AgentRun.State() == "decommissioned", 45), AgentRun.AgentLog());
 
         // First in the queue: were it sent, the console would refuse this body (400) and the agent set it aside.
         var outbox = run.Service<Outbox>();
