@@ -17,7 +17,7 @@ public sealed class WatchTests
 
     static WatchRecord Rec(int id, params string?[] props) => Rec("Security", id, null, props);
     static WatchRecord Rec(string log, int id, string? sid, params string?[] props) =>
-        new(log, id, ++_rid, T0.AddSeconds(_rid), props, sid);
+        new(log, id, ++_rid, T0.AddSeconds(_rid), [.. props], sid);
 
     // 4625: user at 5, address at 19.
     static WatchRecord Failed(string user, string ip)

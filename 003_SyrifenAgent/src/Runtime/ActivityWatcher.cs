@@ -495,11 +495,11 @@ public sealed class ActivityWatcher
         return list;
     }
 
-    private static string? At(List<string?> p, int i) => i < p.Count ? p[i] : null;
+    internal static string? At(List<string?> p, int i) => i < p.Count ? p[i] : null;
     private static int? Int(List<string?> p, int i) =>
         int.TryParse(At(p, i), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null;
 
-    private static string? Dash(string? s) => string.IsNullOrWhiteSpace(s) || s == "-" ? null : s.Trim();
+    internal static string? Dash(string? s) => string.IsNullOrWhiteSpace(s) || s == "-" ? null : s.Trim();
 
     /// <summary>
     /// Clip("abcd", 2) gives "ab". Null stays null.

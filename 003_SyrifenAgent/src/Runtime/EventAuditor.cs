@@ -3,6 +3,7 @@ using System.Text.Json;
 using Syrifen.Agent.Core;
 using Syrifen.Contracts.Agent.V1;
 using Microsoft.Extensions.Logging;
+using static Syrifen.Agent.Runtime.ActivityWatcher;
 
 namespace Syrifen.Agent.Runtime;
 
@@ -99,8 +100,6 @@ public sealed class EventAuditor
         }
         return rows;
     }
-
-    private static string? At(IReadOnlyList<string?> p, int i) => i < p.Count ? p[i] : null;
 
     private static string? Account(string sid)
     {

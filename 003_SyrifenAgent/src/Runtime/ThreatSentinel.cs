@@ -4,6 +4,7 @@ using System.Text.Json;
 using Syrifen.Agent.Core;
 using Syrifen.Contracts.Agent.V1;
 using Microsoft.Extensions.Logging;
+using static Syrifen.Agent.Runtime.ActivityWatcher;
 
 namespace Syrifen.Agent.Runtime;
 
@@ -93,7 +94,7 @@ public sealed class ThreatSentinel
                     break;
                 case 4732 when string.Equals(At(p, 4), AdministratorsSid, StringComparison.OrdinalIgnoreCase):
                     // Local accounts are written with MemberName "-", so the member SID names them.
-                    var member = WatchRecord.Dash(At(p, 0)) ?? At(p, 1);
+                    var member = Dash(At(p, 0)) ?? At(p, 1);
                     found.Add(Make("AdminAdded", Severity.Critical, $"{member} added to Administrators",
                         $"{member} was added to the local Administrators group by {At(p, 6)}.",
                         new { recordId = r.RecordId, timeUtc = r.TimeUtc, member = At(p, 0), memberSid = At(p, 1), group = At(p, 4), by = At(p, 6) }, nowUtc));
@@ -103,7 +104,7 @@ public sealed class ThreatSentinel
                         $"The user account {At(p, 0)} was created by {At(p, 4)}.",
                         new { recordId = r.RecordId, timeUtc = r.TimeUtc, account = At(p, 0), by = At(p, 4) }, nowUtc));
                     break;
-                case 4625 when WatchRecord.Dash(At(p, 19)) is { } ip:
+                case 4625 when Dash(At(p, 19)) is { } ip:
                     if (!failed.TryGetValue(ip, out var list)) failed[ip] = list = [];
                     list.Add(r);
                     break;
@@ -113,7 +114,7 @@ public sealed class ThreatSentinel
         foreach (var (ip, list) in failed)
         {
             if (list.Count < floodAt) continue;
-            var users = list.Select(r => WatchRecord.Dash(At(r.Props, 5))).OfType<string>()
+            var users = list.Select(r => Dash(At(r.Props, 5))).OfType<string>()
                 .Distinct(StringComparer.OrdinalIgnoreCase).Take(100).ToList();
             found.Add(Make("SignInFlood", Severity.High, $"{list.Count} failed sign-ins from {ip}",
                 $"{list.Count} failed sign-ins from {ip} for {users.Count} account(s): {string.Join(", ", users.Take(10))}.",
@@ -127,8 +128,6 @@ public sealed class ThreatSentinel
         return found;
     }
 
-    private static string? At(IReadOnlyList<string?> p, int i) => i < p.Count ? p[i] : null;
-
     private static SecurityIncident Make(string kind, Severity severity, string title, string detail, object evidence, DateTime nowUtc) => new()
     {
         IncidentId = Guid.NewGuid(), Kind = kind, Severity = severity, Title = title, Detail = detail,
@@ -141,12 +140,10 @@ public sealed class ThreatSentinel
 /// the Windows event log; reading and bookmarks live here too, shared by ThreatSentinel and
 /// EventAuditor.
 /// </summary>
-internal sealed record WatchRecord(string Log, int Id, long? RecordId, DateTime TimeUtc, IReadOnlyList<string?> Props, string? UserSid)
+internal sealed record WatchRecord(string Log, int Id, long? RecordId, DateTime TimeUtc, List<string?> Props, string? UserSid)
 {
     // The cap exists only so a pathological log cannot stall a pass; the rest comes next pass.
     private const int MaxRecordsPerPass = 3000;
-
-    internal static string? Dash(string? s) => string.IsNullOrWhiteSpace(s) || s == "-" ? null : s.Trim();
 
     /// <summary>The highest record number seen; never moves backwards from <paramref name="after"/>.</summary>
     internal static long Bookmark(long after, IEnumerable<WatchRecord> records) =>
