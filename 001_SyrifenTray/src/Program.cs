@@ -151,8 +151,9 @@ public sealed class TrayContext : ApplicationContext
         if (lines.Count < maxLines && current.Length > 0) lines.Add(current);
 
         var wrapped = string.Join(Environment.NewLine, lines);
-        // Truncated part-way through? Mark it so the reader knows there is more.
-        return wrapped.Length < text.Length ? wrapped.TrimEnd('.', ',', ';') + " …" : wrapped;
+        // Truncated part-way through? Mark it so the reader knows there is more. The lines are
+        // measured with the spaces they replace, as a line break is longer than one.
+        return string.Join(" ", lines).Length < text.Length ? wrapped.TrimEnd('.', ',', ';') + " …" : wrapped;
     }
 
     private static void OpenLogs()

@@ -138,6 +138,8 @@ public class JobsTests
     {
         Assert.Equal("Wrong password", ActivityWatcher.Reason("-1073741718", "-1073741715"));
         Assert.Equal("Wrong password", ActivityWatcher.Reason("0", "-1073741718"));
+        Assert.Equal("Wrong password", ActivityWatcher.Reason("3221225578", "3221225581"));
+        Assert.Equal("Account locked out", ActivityWatcher.Reason("0", "3221226036"));
 
         var cpu = new LiveCpu();
         LiveSampler.Clock(cpu, (3000, 1800));

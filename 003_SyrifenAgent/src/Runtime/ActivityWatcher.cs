@@ -537,10 +537,10 @@ public sealed class ActivityWatcher
     /// </summary>
     internal static string Reason(string? subStatus, string? status)
     {
-        // The event hands both codes over as int, so decimal text becomes "0x" and lower-case hex
-        // first. SubStatus is used unless it is null or exactly "0x0". "0xc000006a" (-1073741718)
-        // gives "Wrong password". An unlisted "0xABC" gives "Failed (0xabc)".
-        static string? Hex(string? s) => int.TryParse(s, out var n) ? "0x" + n.ToString("x") : s;
+        // The event hands both codes over as unsigned integers in decimal text, so they become "0x"
+        // and lower-case hex first. SubStatus is used unless it is null or exactly "0x0".
+        // "3221225578" (0xc000006a) gives "Wrong password". An unlisted "0xABC" gives "Failed (0xabc)".
+        static string? Hex(string? s) => long.TryParse(s, out var n) ? "0x" + ((uint)n).ToString("x") : s;
         subStatus = Hex(subStatus);
         var code = (subStatus is null or "0x0" ? Hex(status) : subStatus)?.Trim().ToUpperInvariant() ?? "";
         return code switch

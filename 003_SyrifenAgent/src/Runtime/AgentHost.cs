@@ -48,9 +48,10 @@ public sealed class AgentHost : BackgroundService
     bool _notConfiguredLogged;
     int _enrolAttempt = 0;        // numbers the enrolment attempts in the enrolment log
     int _rotating;
+    int _reenrolling;
     readonly SelfMeter _selfMeter = new();
     readonly MemoryGuard _memGuard = new();
-    readonly Random _rng = new();
+    readonly Random _rng = Random.Shared;   // shared by the loops' pool threads, so the thread-safe instance
     DateTime _uploadBlockedUntil = DateTime.MinValue;
     DateTime _activityBlockedUntil = DateTime.MinValue;
     readonly SemaphoreSlim _uploadSignal = new(0);
@@ -507,12 +508,17 @@ public sealed class AgentHost : BackgroundService
     {
         // The counter is shared by heartbeat and upload rejections and reset only by an Ok
         // heartbeat or a successful enrolment. From the third rejection on, every further one
-        // tries enrolment again.
-        if (++_consecutiveUnauthorized < 3) return;
-        _log.LogError("Server rejected this agent's key {Count} times; attempting re-enrolment.", _consecutiveUnauthorized);
-        var token = Identity.EnrollmentToken();
-        if (token is not null && await EnrollAsync(token, stop)) return;
-        _status.Set("credentials rejected", "Re-enrolment needed: reinstall with a new --token.", _outbox);
+        // tries enrolment again, unless one is already running.
+        var count = Interlocked.Increment(ref _consecutiveUnauthorized);
+        if (count < 3 || Interlocked.Exchange(ref _reenrolling, 1) == 1) return;
+        try
+        {
+            _log.LogError("Server rejected this agent's key {Count} times; attempting re-enrolment.", count);
+            var token = Identity.EnrollmentToken();
+            if (token is not null && await EnrollAsync(token, stop)) return;
+            _status.Set("credentials rejected", "Re-enrolment needed: reinstall with a new --token.", _outbox);
+        }
+        finally { Interlocked.Exchange(ref _reenrolling, 0); }
     }
 
     void ApplyPause(HeartbeatResponse r)

@@ -679,10 +679,10 @@ internal sealed class LiveSampler : IDisposable
         }
         else
         {
-            // Several adapters: the busiest LUIDs fill the controller list in order.
-            var utils = byAdapter.OrderByDescending(x => x.Value).ToList();
-            // Controllers and LUIDs are paired by rank: the busiest LUID goes to the first
-            // controller row, and so on. Extra rows on either side stay unset.
+            // Several adapters: the LUIDs fill the controller list in LUID order.
+            var utils = byAdapter.OrderBy(x => x.Key, StringComparer.OrdinalIgnoreCase).ToList();
+            // Controllers and LUIDs are paired by position: the lowest LUID goes to the first
+            // controller row, and so on, whichever card is busy. Extra rows on either side stay unset.
             for (int i = 0; i < list.Count && i < utils.Count; i++)
             {
                 list[i].Utilization = (decimal)Math.Round(Compat.Clamp(utils[i].Value, 0, 100), 1);

@@ -57,8 +57,8 @@ public sealed class LiveStreamer
                 2, 10);
 
             // The running loop re-reads the deadline and interval through Lease() on every tick,
-            // so updating the fields is enough.
-            if (_run is { IsCompleted: false }) return;               // already running — the new lease is enough
+            // so updating the fields is enough, unless Halt has cancelled it and it is only ending.
+            if (_run is { IsCompleted: false } && _cts is { IsCancellationRequested: false }) return;   // already running — the new lease is enough
             _cts?.Dispose();
             // Linked so the caller's token ends the loop too, while Halt cancels only this loop.
             _cts = CancellationTokenSource.CreateLinkedTokenSource(stop);

@@ -28,6 +28,7 @@ public sealed class UpdateService
     private int _busy;
     private int _scheduled;
     private DateTime _nextUnforcedUtc = DateTime.MinValue;
+    private string? _staging;   // the version being staged, so a throwing step still counts as an attempt
 
     /// <summary>
     /// Scheduled checks spread over <see cref="MaxJitter"/> at fleet scale, and share a floor
@@ -70,9 +71,11 @@ public sealed class UpdateService
         {
             if (File.Exists(AgentPaths.UpdateResultFile))
             {
-                var r = JsonSerializer.Deserialize<UpdateResult>(File.ReadAllText(AgentPaths.UpdateResultFile));
-                // The file is deleted before reporting, so a parsed result is reported only once.
+                var text = File.ReadAllText(AgentPaths.UpdateResultFile);
+                // The file is deleted before parsing, so a result is reported only once and a
+                // malformed one does not stop the clean-up below at every start-up.
                 File.Delete(AgentPaths.UpdateResultFile);
+                var r = JsonSerializer.Deserialize<UpdateResult>(text);
                 if (r is not null)
                 {
                     Report(r.State, r.Version, r.Detail);
@@ -119,8 +122,8 @@ public sealed class UpdateService
         if (Interlocked.Exchange(ref _busy, 1) == 1) return;   // single-flight
         try { await CheckCoreAsync(force, ct); }
         catch (OperationCanceledException) { }   // shutdown: not a reported failure
-        catch (Exception ex) { Report("Failed", null, ex.Message); _log.LogError(ex, "Update failed."); }
-        finally { Interlocked.Exchange(ref _busy, 0); }
+        catch (Exception ex) { Report("Failed", null, ex.Message); _log.LogError(ex, "Update failed."); if (_staging is not null) RecordAttempt(_staging); }
+        finally { _staging = null; Interlocked.Exchange(ref _busy, 0); }
     }
 
     private async Task CheckCoreAsync(bool force, CancellationToken ct)
@@ -186,6 +189,7 @@ public sealed class UpdateService
         var zip = Path.Combine(dir, "package.zip");
         var payload = Path.Combine(dir, "payload");
 
+        _staging = m.Version;
         Report("Downloading", m.Version, $"{m.SizeBytes / 1024} KB");
         // The download goes to a ".part" file with the expected size and hash. package.zip only
         // exists after DownloadAsync returns Ok.
@@ -240,6 +244,7 @@ public sealed class UpdateService
 
         // The attempt is counted before the handover. Only a "Succeeded" result read at the next
         // start-up clears it.
+        _staging = null;
         RecordAttempt(m.Version);
         Report("Applying", m.Version, "handing over to the updater");
         _status.Set("updating", m.Version, _outbox);
