@@ -8,7 +8,7 @@
 #                                      working folder: $SYRIFEN_TRAY_DIR (default /tmp/syrifen-tray)
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
-exe=$(readlink -f "${1:-$stubs/../001_SyrifenTray/bin/Debug/net48/Syrifen.Tray.exe}")
+exe=$(readlink -f "${1:-$stubs/../Syrifen.Tray/bin/Debug/net48/Syrifen.Tray.exe}")
 data=${SYRIFEN_DATA:-/usr/share/Syrifen/Agent}
 work=${SYRIFEN_TRAY_DIR:-/tmp/syrifen-tray}
 mkdir -p "$work"
