@@ -263,19 +263,19 @@ public sealed class Collectors
 
     public Task SystemInfoAsync(CancellationToken ct)
     {
-        var t = TimeSpan.FromSeconds(60);
-        var os0 = Wmi.Query(@"root\cimv2", "SELECT Caption, Version, BuildNumber FROM Win32_OperatingSystem", t)?.FirstOrDefault();
-        var cs0 = Wmi.Query(@"root\cimv2", "SELECT Manufacturer, Model, Domain, PartOfDomain, TotalPhysicalMemory FROM Win32_ComputerSystem", t)?.FirstOrDefault();
-        var procs = Wmi.Query(@"root\cimv2", "SELECT Name, NumberOfCores, NumberOfLogicalProcessors FROM Win32_Processor", t);
-        var bios = Wmi.Query(@"root\cimv2", "SELECT SerialNumber, Manufacturer, Version FROM Win32_BIOS", t)?.FirstOrDefault();
+        var shortTimeout = TimeSpan.FromSeconds(60);
+        var os = Wmi.Query(@"root\cimv2", "SELECT Caption, Version, BuildNumber FROM Win32_OperatingSystem", shortTimeout)?.FirstOrDefault();
+        var computer = Wmi.Query(@"root\cimv2", "SELECT Manufacturer, Model, Domain, PartOfDomain, TotalPhysicalMemory FROM Win32_ComputerSystem", shortTimeout)?.FirstOrDefault();
+        var procs = Wmi.Query(@"root\cimv2", "SELECT Name, NumberOfCores, NumberOfLogicalProcessors FROM Win32_Processor", shortTimeout);
+        var bios = Wmi.Query(@"root\cimv2", "SELECT SerialNumber, Manufacturer, Version FROM Win32_BIOS", shortTimeout)?.FirstOrDefault();
 
-        if (os0 is null || cs0 is null)
+        if (os is null || computer is null)
         {
             _log.LogWarning("SystemInfo: WMI unavailable; profile not sent this cycle.");
             return Task.CompletedTask;
         }
 
-        var build = Wmi.Str(os0, "BuildNumber");
+        var build = Wmi.Str(os, "BuildNumber");
         try
         {
             using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
@@ -286,36 +286,36 @@ public sealed class Collectors
         }
         catch { /* keeps the base build number */ }
 
-        var hw = Wmi.Str(cs0, "Manufacturer");
-        var model = Wmi.Str(cs0, "Model");
-        var mem = Wmi.Long(cs0, "TotalPhysicalMemory");
+        var manufacturer = Wmi.Str(computer, "Manufacturer");
+        var model = Wmi.Str(computer, "Model");
+        var mem = Wmi.Long(computer, "TotalPhysicalMemory");
         if (mem is null or <= 0)
         {
-            var ms = new MEMORYSTATUSEX();
-            if (GlobalMemoryStatusEx(ms)) mem = (long)ms.ullTotalPhys;
+            var status = new MEMORYSTATUSEX();
+            if (GlobalMemoryStatusEx(status)) mem = (long)status.ullTotalPhys;
         }
         var (ip, mac) = PrimaryAddress();
 
         var profile = new MachineProfileInv
         {
             Hostname = Environment.MachineName,
-            OperatingSystem = Wmi.Str(os0, "Caption"),
-            OsVersion = Wmi.Str(os0, "Version"),
+            OperatingSystem = Wmi.Str(os, "Caption"),
+            OsVersion = Wmi.Str(os, "Version"),
             OsBuild = build,
             Cpu = procs?.Select(c => Wmi.Str(c, "Name")).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n)),
             CpuCores = procs is null ? Environment.ProcessorCount
                 : (int)procs.Sum(c => Wmi.Long(c, "NumberOfCores") ?? 0) is > 0 and var cores ? cores : Environment.ProcessorCount,
             TotalMemoryBytes = mem,
-            Manufacturer = hw, Model = model,
+            Manufacturer = manufacturer, Model = model,
             SerialNumber = bios is null ? null : Wmi.Str(bios, "SerialNumber"),
-            Virtualization = DetectVirtualization(hw, model,
+            Virtualization = DetectVirtualization(manufacturer, model,
                 bios is null ? null : Wmi.Str(bios, "Manufacturer"),
                 bios is null ? null : Wmi.Str(bios, "Version")),
             PrimaryIpAddress = ip,
             AllIpAddresses = AllAddresses(),
             PublicIpAddress = PublicIp(),
             MacAddress = mac,
-            Domain = Wmi.Bool(cs0, "PartOfDomain") == true ? Wmi.Str(cs0, "Domain") : "WORKGROUP",
+            Domain = Wmi.Bool(computer, "PartOfDomain") == true ? Wmi.Str(computer, "Domain") : "WORKGROUP",
             LastRebootUtc = DateTime.UtcNow.AddMilliseconds(-Compat.TickCount64),
         };
 
@@ -916,11 +916,11 @@ public sealed class Collectors
             if (def is not null)
             {
                 p.AntivirusProduct = "Microsoft Defender Antivirus";
-                var on2 = Wmi.Bool(def, "AntivirusEnabled") == true && Wmi.Bool(def, "RealTimeProtectionEnabled") == true;
+                var enabled = Wmi.Bool(def, "AntivirusEnabled") == true && Wmi.Bool(def, "RealTimeProtectionEnabled") == true;
                 var age = Wmi.Long(def, "AntivirusSignatureAge") ?? 0;
                 // Signatures older than 7 days are reported with their age. A missing age reads as
                 // 0, up to date.
-                p.AntivirusStatus = !on2 ? "Disabled" : age > 7 ? $"Enabled, definitions {age} days old" : "Enabled, up to date";
+                p.AntivirusStatus = !enabled ? "Disabled" : age > 7 ? $"Enabled, definitions {age} days old" : "Enabled, up to date";
             }
             else p.AntivirusStatus = "Not detected";
         }
@@ -1078,10 +1078,10 @@ public sealed class Collectors
                 // The table starts with a 32-bit row count; rows follow at headerSize, one struct
                 // stride apart.
                 var count = Marshal.ReadInt32(ptr);
-                var stride = Marshal.SizeOf(typeof(T));
+                var stride = Marshal.SizeOf<T>();
                 var row = IntPtr.Add(ptr, headerSize);
                 for (var i = 0; i < count; i++, row = IntPtr.Add(row, stride))
-                    rows.Add((T)Marshal.PtrToStructure(row, typeof(T))!);
+                    rows.Add(Marshal.PtrToStructure<T>(row));
                 break;
             }
             finally { Marshal.FreeHGlobal(ptr); }
@@ -1094,7 +1094,7 @@ public sealed class Collectors
         var rows = new List<SockRow>(1024);
 
         foreach (var r in ReadTable<MIB_TCPROW_OWNER_PID>(
-                     (buf, sz) => { var s = sz; return (GetExtendedTcpTable(buf, ref s, false, 2, TCP_TABLE_OWNER_PID_ALL, 0), s); }, 4))
+                     (buf, sz) => { var s = sz; return (GetExtendedTcpTable(buf, ref s, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0), s); }, 4))
             rows.Add(new SockRow
             {
                 Protocol = "TCP", LocalAddress = AddrOf(r.LocalAddr), LocalPort = PortOf(r.LocalPort),
@@ -1112,7 +1112,7 @@ public sealed class Collectors
             });
 
         foreach (var r in ReadTable<MIB_UDPROW_OWNER_PID>(
-                     (buf, sz) => { var s = sz; return (GetExtendedUdpTable(buf, ref s, false, 2, UDP_TABLE_OWNER_PID, 0), s); }, 4))
+                     (buf, sz) => { var s = sz; return (GetExtendedUdpTable(buf, ref s, false, AF_INET, UDP_TABLE_OWNER_PID, 0), s); }, 4))
             rows.Add(new SockRow
             {
                 Protocol = "UDP", LocalAddress = AddrOf(r.LocalAddr), LocalPort = PortOf(r.LocalPort), Pid = (int)r.OwningPid,
@@ -1145,12 +1145,12 @@ public sealed class Collectors
         // A v6 row whose pid already owns the same protocol and port on v4 (any UDP socket,
         // or a TCP listener) is the dual-stack twin of that socket and is skipped.
         // One row per listening socket, clients aggregated.
-        var udpV4Pids = new HashSet<(string Protocol, int Port, int Pid)>();
+        var v4Sockets = new HashSet<(string Protocol, int Port, int Pid)>();
         // Only v4 rows are recorded here: UDP sockets, plus TCP sockets in LISTEN state. A v6 row
         // with the same protocol, port and pid is dropped below as the dual-stack twin.
         foreach (var s in socks)
             if (!s.V6 && (s.Protocol == "UDP" || s.State == MIB_TCP_STATE_LISTEN))
-                udpV4Pids.Add((s.Protocol, s.LocalPort, s.Pid));
+                v4Sockets.Add((s.Protocol, s.LocalPort, s.Pid));
 
         var rows = new Dictionary<(string proto, int port, string bind), ListenerInv>();
         // Ordering by V6 puts the v4 rows (false) first, so they claim each protocol/port/bind key
@@ -1158,7 +1158,7 @@ public sealed class Collectors
         foreach (var s in socks.OrderBy(x => x.V6))
         {
             if (s.Protocol == "TCP" && s.State != MIB_TCP_STATE_LISTEN) continue;
-            if (s.V6 && udpV4Pids.Contains((s.Protocol, s.LocalPort, s.Pid))) continue;
+            if (s.V6 && v4Sockets.Contains((s.Protocol, s.LocalPort, s.Pid))) continue;
             var key = (proto: s.Protocol, port: s.LocalPort, bind: s.LocalAddress);
             if (rows.ContainsKey(key)) continue;
             procs.TryGetValue(s.Pid, out var p);
@@ -1253,12 +1253,12 @@ public sealed class Collectors
             // The buffer must reach the 8-byte field at offset 208, which is why 216 is the
             // minimum.
             if (len < 216) return (null, null);
-            var logonTime = Marshal.ReadInt64(buf, 192);
-            var lockTime = Marshal.ReadInt64(buf, 200);
-            var refresh = Marshal.ReadInt64(buf, 208);
+            var lastInputTime = Marshal.ReadInt64(buf, 192);
+            var logonTime = Marshal.ReadInt64(buf, 200);
+            var currentTime = Marshal.ReadInt64(buf, 208);
             return (
-                lockTime > 0 ? DateTime.FromFileTimeUtc(lockTime) : null,
-                logonTime > 0 && refresh >= logonTime ? (int)Math.Min(int.MaxValue, (refresh - logonTime) / 10_000_000) : null);
+                logonTime > 0 ? DateTime.FromFileTimeUtc(logonTime) : null,
+                lastInputTime > 0 && currentTime >= lastInputTime ? (int)Math.Min(int.MaxValue, (currentTime - lastInputTime) / TimeSpan.TicksPerSecond) : null);
         }
         catch { return (null, null); }
         finally { WTSFreeMemory(buf); }
@@ -1270,10 +1270,10 @@ public sealed class Collectors
         if (!WTSEnumerateSessions(IntPtr.Zero, 0, 1, out var info, out var count)) return map;
         try
         {
-            var stride = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
+            var stride = Marshal.SizeOf<WTS_SESSION_INFO>();
             for (var i = 0; i < count; i++)
             {
-                var raw = (WTS_SESSION_INFO)Marshal.PtrToStructure(IntPtr.Add(info, i * stride), typeof(WTS_SESSION_INFO))!;
+                var raw = Marshal.PtrToStructure<WTS_SESSION_INFO>(IntPtr.Add(info, i * stride));
                 var user = QuerySession(raw.SessionId, WTSUserName);
                 var station = Marshal.PtrToStringUni(raw.WinStationName) ?? "";
                 var row = new SessionRow
@@ -1510,10 +1510,10 @@ public sealed class Collectors
         // under the lock.
         lock (_wdGate)
         {
-            // The gap uses this wall-clock reading. atMs is the agent clock used only to stamp the
+            // The gap uses this wall-clock reading. stampUtc is the agent clock used only to stamp the
             // rows.
             var now = DateTime.UtcNow;
-            var atMs = _clock.UtcNow;
+            var stampUtc = _clock.UtcNow;
             var cores = Math.Max(1, Environment.ProcessorCount);
             var first = _wdPrevUtc == default;
 
@@ -1574,7 +1574,7 @@ public sealed class Collectors
             var svcBudget = 5; // service lookups per pass, bound by design
             foreach (var exe in exes)
             {
-                var row = new WatchSample { T = atMs, Exe = exe, Secs = secs };
+                var row = new WatchSample { T = stampUtc, Exe = exe, Secs = secs };
                 if (byExe.TryGetValue(exe, out var instances) && instances.Count > 0)
                 {
                     instances.Sort((a, b) => b.WorkingSet.CompareTo(a.WorkingSet));
@@ -1678,7 +1678,7 @@ public sealed class Collectors
                 var path = NativeSystem.ImagePath(lead.Pid, lead.CreateTime);
                 _buffer.Add(new HeavySample
                 {
-                    T = atMs, Exe = lead.Name + ".exe", Desc = NativeSystem.Description(path),
+                    T = stampUtc, Exe = lead.Name + ".exe", Desc = NativeSystem.Description(path),
                     Inst = instances.Count,
                     Cpu = Math.Round(track.CpuSum / Math.Max(1, track.N), 2), Peak = track.Peak, Ram = ramNow,
                     Mins = (int)(now - track.Since).TotalMinutes,

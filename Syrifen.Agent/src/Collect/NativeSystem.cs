@@ -311,13 +311,13 @@ internal static class NativeSystem
             // to every figure it computes.
             var page = (long)value.PageSize.ToUInt64();
             // Pages times page size. Example: 2,097,152 pages at 4096 bytes is 8 GiB.
-            long P(nuint v) => (long)v.ToUInt64() * page;
+            long Bytes(nuint v) => (long)v.ToUInt64() * page;
             if (page <= 0) page = 4096;
             return new PerfInfo
             {
-                CommitTotal = P(value.CommitTotal), CommitLimit = P(value.CommitLimit),
-                PhysicalTotal = P(value.PhysicalTotal), PhysicalAvailable = P(value.PhysicalAvailable), SystemCache = P(value.SystemCache),
-                KernelPaged = P(value.KernelPaged), KernelNonpaged = P(value.KernelNonpaged),
+                CommitTotal = Bytes(value.CommitTotal), CommitLimit = Bytes(value.CommitLimit),
+                PhysicalTotal = Bytes(value.PhysicalTotal), PhysicalAvailable = Bytes(value.PhysicalAvailable), SystemCache = Bytes(value.SystemCache),
+                KernelPaged = Bytes(value.KernelPaged), KernelNonpaged = Bytes(value.KernelNonpaged),
                 Handles = (int)value.HandleCount, Processes = (int)value.ProcessCount, Threads = (int)value.ThreadCount
             };
         }

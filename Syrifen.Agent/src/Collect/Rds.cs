@@ -93,16 +93,16 @@ internal static class RdsProbe
 
         try
         {
-            var query = Wmi.Query("root\\cimv2\\TerminalServices", "SELECT * FROM Win32_TerminalServiceSetting", TimeSpan.FromSeconds(20), true);
-            var setting = query?.FirstOrDefault();
+            var rows = Wmi.Query("root\\cimv2\\TerminalServices", "SELECT * FROM Win32_TerminalServiceSetting", TimeSpan.FromSeconds(20), true);
+            var setting = rows?.FirstOrDefault();
             if (setting is not null)
             {
                 if (Wmi.Long(setting, "TerminalServerMode") is long mode) result.IsSessionHost = mode == 1;
                 // Grace days are requested only from a session host. Any failure leaves them
                 // unset.
-                if (result.IsSessionHost && setting is ManagementObject method)
+                if (result.IsSessionHost && setting is ManagementObject settingObject)
                 {
-                    try { using var output = method.InvokeMethod("GetGracePeriodDays", null, null); if (output?["DaysLeft"] is { } days) result.GraceDaysLeft = Convert.ToInt32(days); }
+                    try { using var output = settingObject.InvokeMethod("GetGracePeriodDays", null, null); if (output?["DaysLeft"] is { } days) result.GraceDaysLeft = Convert.ToInt32(days); }
                     catch {}
                 }
             }
@@ -147,15 +147,15 @@ internal static class RdsProbe
             var eventLogQuery = new EventLogQuery("Security", PathType.LogName, query) { ReverseDirection = true };
             using var reader = new EventLogReader(eventLogQuery);
             // The time budget is measured from this moment.
-            var deadline = DateTime.UtcNow;
+            var started = DateTime.UtcNow;
             var count = 0;
-            while (reader.ReadEvent() is { } retained)
+            while (reader.ReadEvent() is { } eventRecord)
             {
-                using (retained)
+                using (eventRecord)
                 {
                     // The record that reaches the cap is itself counted. A capped result is
                     // therefore exactly 20000, or fewer when time ran out.
-                    if (++count >= LogonReadCap || DateTime.UtcNow - deadline > LogonReadBudget)
+                    if (++count >= LogonReadCap || DateTime.UtcNow - started > LogonReadBudget)
                     {
                         capped = true;
                         break;

@@ -65,13 +65,13 @@ internal sealed class SqlProbe
 
         var services = Services(instances);
         var counters = Counters(instances);
-        var workingSet = new Dictionary<int, ProcRow>();
+        var procsByPid = new Dictionary<int, ProcRow>();
         if (procs is not null)
         {
             foreach (var p in procs)
             {
                 // If a PID appears twice, the last row wins.
-                workingSet[p.Pid] = p;
+                procsByPid[p.Pid] = p;
             }
         }
 
@@ -108,14 +108,14 @@ internal sealed class SqlProbe
             if (svc.Pid > 0 && socks is not null)
             {
                 var inbound = socks.Where(s => s.Pid == svc.Pid &&
-                                               s.Protocol == "TCP" && s.State == 2)
+                                               s.Protocol == "TCP" && s.State == Collectors.MIB_TCP_STATE_LISTEN)
                                    .ToList();
                 var listeningPorts = new HashSet<int>(inbound.Select(s => s.LocalPort));
-                // Sessions count only on ports where the engine has a state-2 socket, so
+                // Sessions count only on ports where the engine has a listening socket, so
                 // connections the engine opens itself leave from other local ports and are
                 // excluded.
                 var sessions = socks.Where(s => s.Pid == svc.Pid &&
-                                               s.Protocol == "TCP" && s.State == 5 &&
+                                               s.Protocol == "TCP" && s.State == Collectors.MIB_TCP_STATE_ESTAB &&
                                                listeningPorts.Contains(s.LocalPort))
                                     .ToList();
 
@@ -134,7 +134,7 @@ internal sealed class SqlProbe
                                               .Distinct(StringComparer.OrdinalIgnoreCase).Count();
             }
 
-            if (svc.Pid > 0 && workingSet.TryGetValue(svc.Pid, out var proc))
+            if (svc.Pid > 0 && procsByPid.TryGetValue(svc.Pid, out var proc))
             {
                 row.WorkingSetBytes = proc.WorkingSet;
             }
@@ -318,7 +318,7 @@ internal sealed class SqlProbe
 
         // Discovered once per rediscovery interval, since the class set
         // changes on the same schedule the instance list does.
-        Dictionary<string, string> totals;
+        Dictionary<string, string> perfClasses;
         lock (_gate)
         {
             if (_perfClasses is null ||
@@ -329,10 +329,10 @@ internal sealed class SqlProbe
                 _perfClasses = PerfClasses(instances);
                 _perfDiscoveredUtc = DateTime.UtcNow;
             }
-            totals = _perfClasses;
+            perfClasses = _perfClasses;
         }
 
-        foreach (var (instanceName, className) in totals)
+        foreach (var (instanceName, className) in perfClasses)
         {
             // One query per matched instance. Only the first row is used.
             var rows = Wmi.Query("root\\cimv2", "SELECT * FROM " + className, WmiTimeout);
@@ -341,10 +341,10 @@ internal sealed class SqlProbe
             {
                 continue;
             }
-            var uc = Wmi.Long(row, "UserConnections");
+            var userConnections = Wmi.Long(row, "UserConnections");
             // The counter property is read under both capitalisations.
             var blocked = Wmi.Long(row, "Processesblocked") ?? Wmi.Long(row, "ProcessesBlocked");
-            result[instanceName] = (uc.HasValue ? (int)uc.Value : null,
+            result[instanceName] = (userConnections.HasValue ? (int)userConnections.Value : null,
                                     blocked.HasValue ? (int)blocked.Value : null);
         }
 
