@@ -30,7 +30,7 @@ public sealed class ActivityWatcher
     private const int MaxRecordsPerCycle = 3000;
 
     private readonly Outbox _outbox;
-    private readonly Microsoft.Extensions.Logging.ILogger<ActivityWatcher> _log;
+    private readonly ILogger<ActivityWatcher> _log;
     public volatile bool Suspended;
     private bool _haveBaseline;                              // false on first pass and right after a resume
     private bool _securityDenied, _rdpMissing;
@@ -80,7 +80,7 @@ public sealed class ActivityWatcher
     // so every poller that signs in again within the window counts once instead of once per packet.
     private readonly Dictionary<string, DateTime> _networkSent = new(StringComparer.OrdinalIgnoreCase);
 
-    public ActivityWatcher(Outbox outbox, Microsoft.Extensions.Logging.ILogger<ActivityWatcher> log)
+    public ActivityWatcher(Outbox outbox, ILogger<ActivityWatcher> log)
     {
         _outbox = outbox;
         _log = log;
@@ -175,8 +175,8 @@ public sealed class ActivityWatcher
                 || !string.Equals(l.ProcessName, "dns", StringComparison.OrdinalIgnoreCase))) // UDP is mostly DNS client ephemeral ports; only announced services
             .ToList();
 
-        var now0 = new Dictionary<string, ListenerInv>(StringComparer.OrdinalIgnoreCase);
-        foreach (var l in current) now0[Key(l.Protocol, l.Port, l.BindAddress)] = l;
+        var currentByKey = new Dictionary<string, ListenerInv>(StringComparer.OrdinalIgnoreCase);
+        foreach (var l in current) currentByKey[Key(l.Protocol, l.Port, l.BindAddress)] = l;
 
         // First pass ever, and again once a day, this is reference data rather than history:
         // what exposure watching is comparing against, not something that happened.
@@ -186,7 +186,7 @@ public sealed class ActivityWatcher
         // _state.Ports is kept.
         if (snapshot) _state.LastSnapshotUtc = now;
 
-        foreach (var (key, l) in now0)
+        foreach (var (key, l) in currentByKey)
         {
             // New since last pass is "opened", or "seen" on a snapshot pass. An owner change needs
             // both names non-empty, so a name that is missing on one pass raises nothing.
@@ -205,7 +205,7 @@ public sealed class ActivityWatcher
         // agent was down are reported on the first pass. The stored fields describe the listener
         // because it no longer exists.
         foreach (var (key, prev) in _state.Ports)
-            if (!now0.ContainsKey(key))
+            if (!currentByKey.ContainsKey(key))
                 batch.Ports.Add(new PortEvent
                 {
                     TimeUtc = now, Kind = "closed", Protocol = prev.Protocol, Port = prev.Port,
@@ -214,7 +214,7 @@ public sealed class ActivityWatcher
 
         // The state is replaced wholesale, so a closed port is forgotten and reports "opened" if
         // it returns.
-        _state.Ports = now0.ToDictionary(kv => kv.Key,
+        _state.Ports = currentByKey.ToDictionary(kv => kv.Key,
             kv => new PortSeen
             {
                 Protocol = kv.Value.Protocol, Port = kv.Value.Port, BindAddress = kv.Value.BindAddress,
@@ -237,19 +237,19 @@ public sealed class ActivityWatcher
         // Listening sockets keyed by owner and LOCAL port. An established connection held by
         // the same process on the same local port is inbound to a service. In-use is per port,
         // not per process: a service is "used" when some connection is open on it.
-        var established = new Dictionary<(int pid, int port), string>();
+        var listening = new Dictionary<(int pid, int port), string>();
         foreach (var s in socks)
-            if (s.Protocol == "TCP" && s.State == 2) established[(s.Pid, s.LocalPort)] = s.LocalAddress;
+            if (s.Protocol == "TCP" && s.State == Collectors.MIB_TCP_STATE_LISTEN) listening[(s.Pid, s.LocalPort)] = s.LocalAddress;
 
         var busyPorts = new Dictionary<int, (int conns, HashSet<string> clients)>();
         foreach (var s in socks)
         {
-            if (s.Protocol != "TCP" || s.State != 5) continue;       // 5 = ESTABLISHED
+            if (s.Protocol != "TCP" || s.State != Collectors.MIB_TCP_STATE_ESTAB) continue;
             // An established socket counts as inbound only when the same process also listens on
             // that local port (state 2, the listening state, in the Windows TCP table). An
             // outbound connection sits on an ephemeral port its process is not listening on, so it
             // is skipped.
-            if (!established.ContainsKey((s.Pid, s.LocalPort))) continue; // inbound to us, not outbound
+            if (!listening.ContainsKey((s.Pid, s.LocalPort))) continue; // inbound to us, not outbound
             if (!busyPorts.TryGetValue(s.LocalPort, out var b)) b = (0, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
             // Loopback peers add to the connection count but not to the clients, so Peak can be
             // above zero with no distinct clients.
@@ -295,7 +295,7 @@ public sealed class ActivityWatcher
                 HourUtc = _hour, Protocol = acc.Protocol, Port = acc.Port, ProcessName = acc.Process,
                 MinutesOpen = acc.MinutesOpen, MinutesInUse = acc.MinutesInUse,
                 PeakConnections = acc.Peak, DistinctClients = acc.Clients.Count,
-                TopClients = acc.Clients.OrderByDescending(c => c.Value).Take(5).Select(c => $"{c.Key}:{c.Value}").ToList()
+                TopClients = acc.Clients.OrderByDescending(c => c.Value).Take(ActivityLimits.TopClients).Select(c => $"{c.Key}:{c.Value}").ToList()
             });
         }
         _usage.Clear();
@@ -436,7 +436,7 @@ public sealed class ActivityWatcher
                         // sign-in, because the map is only updated when a row is written. Probes
                         // at 10:00, 10:10 and 10:20 give two rows: 10:10 folds into 10:00, and
                         // 10:20 is 20 minutes past the anchor.
-                        if (_networkSent.TryGetValue(key, out var seen) && when - seen < TimeSpan.FromMinutes(15))
+                        if (_networkSent.TryGetValue(key, out var seen) && when - seen < TimeSpan.FromMinutes(ActivityLimits.NetworkDedupeMinutes))
                         {
                             // Same visit: keep the first record (it is the accurate connect time)
                             // and count the rest.
@@ -568,15 +568,15 @@ public sealed class ActivityWatcher
         var plist = batch.Ports;
         var ulist = batch.Usage;
         var slist = batch.SignIns;
-        var cap = 0;
+        var parts = 0;
         while (plist.Count > 0 || ulist.Count > 0 || slist.Count > 0)
         {
             var part = new ActivityBatch
             {
                 CollectedUtc = batch.CollectedUtc,
-                Ports = plist.Take(500).ToList(),
-                Usage = ulist.Take(1000).ToList(),
-                SignIns = slist.Take(1000).ToList()
+                Ports = plist.Take(ActivityLimits.MaxPortEvents).ToList(),
+                Usage = ulist.Take(ActivityLimits.MaxUsage).ToList(),
+                SignIns = slist.Take(ActivityLimits.MaxSignIns).ToList()
             };
             // Example: 1,200 port events and 2,500 sign-ins make three parts, 500/1000, 500/1000
             // and 200/500. An empty batch writes nothing.
@@ -584,7 +584,7 @@ public sealed class ActivityWatcher
             ulist = ulist.Skip(part.Usage.Count).ToList();
             slist = slist.Skip(part.SignIns.Count).ToList();
             _outbox.Enqueue("act", "activity", JsonSerializer.SerializeToUtf8Bytes(part, AgentProtocol.Json));
-            if (++cap > 20) break;    // never writes more than 21 parts in one pass
+            if (++parts > 20) break;    // never writes more than 21 parts in one pass
         }
     }
 

@@ -1,5 +1,3 @@
-using Syrifen.Contracts.Agent.V1;
-
 namespace Syrifen.Contracts.Agent.V1;
 
 /// <summary>
