@@ -17,7 +17,7 @@ namespace Syrifen.Agent.Runtime;
 internal sealed class LiveSampler : IDisposable
 {
     // Win32 GetSystemTimes is the *idle* figure; this kit is positive load, so idle is inverted.
-    private readonly Microsoft.Extensions.Logging.ILogger _log;
+    private readonly ILogger _log;
     private ulong _idle, _kernel, _user;
     private decimal _cpuNow;
     private readonly List<LivePoint> _history = new();
@@ -64,7 +64,7 @@ internal sealed class LiveSampler : IDisposable
     private static readonly TimeSpan FastWmi = TimeSpan.FromSeconds(4);
     private static readonly TimeSpan SlowWmi = TimeSpan.FromSeconds(20);
 
-    public LiveSampler(Microsoft.Extensions.Logging.ILogger log) => _log = log;
+    public LiveSampler(ILogger log) => _log = log;
 
     /// <summary>
     /// The first read of every counter source, so that the second frame is a delta, not a cliff.
@@ -311,7 +311,7 @@ internal sealed class LiveSampler : IDisposable
             rows.Add(new LiveProc
             {
                 Pid = p.Pid, Name = p.Name, Session = p.SessionId,
-                User = sess?.Owner ?? (p.SessionId == 0 ? "Services (session 0)" : null),
+                User = sess?.Owner ?? (p.SessionId == 0 ? SessionRow.ServicesLabel : null),
                 Cpu = cpu, Mem = p.PrivateWorkingSet, Io = io, Threads = p.Threads, Handles = p.Handles,
             });
         }
@@ -327,11 +327,11 @@ internal sealed class LiveSampler : IDisposable
         // FileVersionInfo per process is not free: resolved against the kernel's create-time (so
         // a recycled PID cannot inherit the previous holder's description), and narrowed to the
         // returned rows — a long list on a bloated host pays only for the rows the panel draws.
-        var ct = new Dictionary<int, long>(procs.Count);
+        var createTimes = new Dictionary<int, long>(procs.Count);
         // If two rows share a PID, the last one wins.
-        foreach (var p in procs) ct[p.Pid] = p.CreateTime;
+        foreach (var p in procs) createTimes[p.Pid] = p.CreateTime;
         foreach (var r in snap.Processes)
-            if (ct.TryGetValue(r.Pid, out var c)) r.Description = NativeSystem.Description(NativeSystem.ImagePath(r.Pid, c));
+            if (createTimes.TryGetValue(r.Pid, out var c)) r.Description = NativeSystem.Description(NativeSystem.ImagePath(r.Pid, c));
 
         snap.Users = sessions.Values.Where(s => s.User is not null)
             .Select(s =>
@@ -605,7 +605,7 @@ internal sealed class LiveSampler : IDisposable
             .Select(v => (Wmi.Str(v, "Name") ?? "GPU", Wmi.Str(v, "DriverVersion"), Wmi.Long(v, "AdapterRAM"))).ToList();
         var list = _gpuStatic.Select(g => new LiveGpu
         {
-            Name = g.Item1, Driver = g.Item2, DedicatedBytes = g.Item3 > 0 ? g.Item3 : null,
+            Name = g.name, Driver = g.driver, DedicatedBytes = g.ded > 0 ? g.ded : null,
         }).ToList();
 
         // Without a controller row there is nothing to attach figures to, so the counter queries
@@ -613,13 +613,13 @@ internal sealed class LiveSampler : IDisposable
         if (_gpuOff || list.Count == 0) return list;
 
         var sw = Stopwatch.StartNew();
-        var rows0 = Wmi.Query(@"root\cimv2", "SELECT Name, UtilizationPercentage, Timestamp_Sys100NS "
+        var engineRows = Wmi.Query(@"root\cimv2", "SELECT Name, UtilizationPercentage, Timestamp_Sys100NS "
                                     + "FROM Win32_PerfRawData_GPUPerformanceCounters_GPUEngine", FastWmi);
         // Unlike disks, the slow GPU read's figures are dropped for this frame as well.
-        if (rows0 is null || sw.Elapsed > TimeSpan.FromSeconds(3))
+        if (engineRows is null || sw.Elapsed > TimeSpan.FromSeconds(3))
         {
             _gpuOff = true;
-            _notes.Add(rows0 is null ? "GPU utilisation counters are not available on this machine."
+            _notes.Add(engineRows is null ? "GPU utilisation counters are not available on this machine."
                                      : "GPU counters were too slow and were switched off for this session.");
             return list;
         }
@@ -629,7 +629,7 @@ internal sealed class LiveSampler : IDisposable
         // engine of an adapter.
         var cur = new Dictionary<string, (ulong util, ulong ts)>(StringComparer.OrdinalIgnoreCase);
         var perAdapter = new Dictionary<string, Dictionary<string, double>>(StringComparer.OrdinalIgnoreCase);
-        foreach (var r in rows0)
+        foreach (var r in engineRows)
         {
             var name = Wmi.Str(r, "Name");
             if (string.IsNullOrEmpty(name)) continue;
@@ -649,15 +649,15 @@ internal sealed class LiveSampler : IDisposable
                 if (!perAdapter.TryGetValue(adapter, out var byType)) perAdapter[adapter] = byType = new(StringComparer.OrdinalIgnoreCase);
                 // Instances with the same adapter and engine type are added together. Names
                 // without the markers fall under adapter "0" or type "other".
-                byType[type] = byType.TryGetValue(type, out var cur0) ? cur0 + pct : pct;
+                byType[type] = byType.TryGetValue(type, out var sum) ? sum + pct : pct;
             }
         }
         _gpuPrev = cur;
 
         // Adapter memory in use, per LUID.
-        var mem0 = Wmi.Query(@"root\cimv2", "SELECT Name, DedicatedUsage, SharedUsage FROM Win32_PerfRawData_GPUPerformanceCounters_GPUAdapterMemory", FastWmi);
+        var memRows = Wmi.Query(@"root\cimv2", "SELECT Name, DedicatedUsage, SharedUsage FROM Win32_PerfRawData_GPUPerformanceCounters_GPUAdapterMemory", FastWmi);
         var memuse = new Dictionary<string, (long ded, long shr)>(StringComparer.OrdinalIgnoreCase);
-        if (mem0 is not null) foreach (var r in mem0)
+        if (memRows is not null) foreach (var r in memRows)
         {
             var luid = Between(Wmi.Str(r, "Name") ?? "", "luid_", "_phys");
             if (luid is not null) memuse[luid] = ((long)(Wmi.ULong(r, "DedicatedUsage") ?? 0), (long)(Wmi.ULong(r, "SharedUsage") ?? 0));

@@ -97,7 +97,7 @@ public sealed class TelemetryBuffer : IDisposable
         catch { /* journal best-effort; telemetry still in memory/outbox */ }
     }
 
-    /// <summary>Гуарда: додає сампл перфомэнсу.</summary>
+    /// <summary>Adds a performance sample.</summary>
     public void Add(PerfSample s)
     {
         // Once a list reaches its cap, the sample is dropped without being journaled. The same
@@ -105,31 +105,31 @@ public sealed class TelemetryBuffer : IDisposable
         lock (_gate) { if (_batch.Performance.Count >= 20_000) return; _batch.Performance.Add(s); Journal(new Line { K = "p", P = s }); }
     }
 
-    /// <summary>Гуарда: додає сампл пінгу.</summary>
+    /// <summary>Adds a ping sample.</summary>
     public void Add(PingSample s)
     {
         lock (_gate) { if (_batch.Ping.Count >= 20_000) return; _batch.Ping.Add(s); Journal(new Line { K = "g", G = s }); }
     }
 
-    /// <summary>Гуарда: додає сампл мережі.</summary>
+    /// <summary>Adds a network sample.</summary>
     public void Add(NetSample s)
     {
         lock (_gate) { if (_batch.Network.Count >= 20_000) return; _batch.Network.Add(s); Journal(new Line { K = "n", N = s }); }
     }
 
-    /// <summary>Гуарда: додає сампл розділу.</summary>
+    /// <summary>Adds a volume sample.</summary>
     public void Add(VolumeSample s)
     {
         lock (_gate) { if (_batch.Volumes.Count >= 20_000) return; _batch.Volumes.Add(s); Journal(new Line { K = "v", V = s }); }
     }
 
-    /// <summary>Гуарда: додає сампл вотчдога.</summary>
+    /// <summary>Adds a watchdog sample.</summary>
     public void Add(WatchSample s)
     {
         lock (_gate) { var l = _batch.Watchdog ??= new(); if (l.Count >= 20_000) return; l.Add(s); Journal(new Line { K = "w", W = s }); }
     }
 
-    /// <summary>Гуарда: додає важкий сампл.</summary>
+    /// <summary>Adds a heavy sample.</summary>
     public void Add(HeavySample s)
     {
         // Heavy samples have a lower cap of 5,000.
@@ -141,7 +141,7 @@ public sealed class TelemetryBuffer : IDisposable
     /// </summary>
     private int CountLocked() => _batch.Performance.Count + _batch.Ping.Count + _batch.Network.Count + _batch.Volumes.Count + (_batch.Watchdog?.Count ?? 0) + (_batch.Heavy?.Count ?? 0);
 
-    /// <summary>Кількість зібраних, але ще не збережених сампів.</summary>
+    /// <summary>Samples collected but not yet persisted.</summary>
     public int Count { get { lock (_gate) return CountLocked(); } }
 
     /// <summary>
