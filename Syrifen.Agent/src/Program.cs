@@ -32,7 +32,7 @@ internal static class Program
             AgentPaths.EnsureCreated();
 
             phase = "builder";
-            var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
+            var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
             {
                 Args = args,
                 // Pin the content root to the binary's folder.
@@ -43,7 +43,7 @@ internal static class Program
 
             // Operator-facing log in Windows Event Viewer. Warnings and up only, so it stays readable.
             builder.Logging.AddEventLog();
-            builder.Logging.AddFilter<EventLogLoggerProvider>(null, Microsoft.Extensions.Logging.LogLevel.Warning);
+            builder.Logging.AddFilter<EventLogLoggerProvider>(null, LogLevel.Warning);
 
             phase = "composition";
             AgentComposition.Configure(builder.Services, builder.Logging);

@@ -16,14 +16,14 @@ public static class Wmi
     /// <param name="wql">WQL query string.</param>
     /// <param name="timeout">Timeout used for both the connection and the enumeration.</param>
     /// <returns>List of result objects; null if the class/query is unavailable.</returns>
-    public static List<ManagementBaseObject> Query(string scope, string wql, TimeSpan timeout)
+    public static List<ManagementBaseObject>? Query(string scope, string wql, TimeSpan timeout)
         => Query(scope, wql, timeout, packetPrivacy: false);
 
     /// <summary>
     /// Never throws: returns null on any failure, and an empty list when the query succeeds but
     /// matches nothing, so callers can tell the two apart.
     /// </summary>
-    public static List<ManagementBaseObject> Query(string scope, string wql, TimeSpan timeout, bool packetPrivacy)
+    public static List<ManagementBaseObject>? Query(string scope, string wql, TimeSpan timeout, bool packetPrivacy)
     {
         try
         {
@@ -71,7 +71,7 @@ public static class Wmi
     }
 
     /// <summary>Safe string accessor for a WMI property.</summary>
-    public static string Str(this ManagementBaseObject o, string prop)
+    public static string? Str(this ManagementBaseObject o, string prop)
     {
         // A missing property and a null value both give null; a whitespace-only value gives an
         // empty string.

@@ -275,7 +275,7 @@ public sealed class AgentHost : BackgroundService
         }
         var retry = res.Outcome == ApiOutcome.Unauthorized ? "about 15 minutes" : "a few minutes (backing off)";
         EnrollmentLog.Write(
-            $"FAILED (attempt {attempt}): {res.Outcome}, HTTP {(res.Status == 0 ? "none" : ((int)res.Status).ToString())}",
+            $"FAILED (attempt {attempt}): {res.Outcome}, HTTP {(res.Status == 0 ? "none" : res.Status.ToString())}",
             $"server: {_api.BaseUrl}  token: {EnrollmentLog.TokenTag(token)}  host: {Environment.MachineName}  agent v{AgentInfo.Version}",
             "request id: " + (res.RequestId ?? "-") + "  answer: " + (string.IsNullOrWhiteSpace(res.Error) ? "-" : res.Error),
             "network: " + probe,
@@ -668,7 +668,7 @@ public sealed class AgentHost : BackgroundService
                 // upload.
                 if (failures % 5 == 1)
                     _log.LogWarning("Upload paused {Seconds:0}s ({Outcome}): {Error}. {Items} item(s) kept locally.",
-                        delay.TotalSeconds, res.Outcome, res.Error, _outbox.Stats().Item1);
+                        delay.TotalSeconds, res.Outcome, res.Error, _outbox.Stats().Items);
                 break;                                                 // wait for the next cycle
             }
         }

@@ -124,7 +124,7 @@ public sealed class ConfigStore
 
         // Never accept another agent's config — a blob addressed to
         // a different id must not drive this agent's row/intervals/program.
-        if (dto.AgentId != System.Guid.Empty && dto.AgentId != agentId)
+        if (dto.AgentId != Guid.Empty && dto.AgentId != agentId)
         {
             _log.LogError("Config for another agent ({Other}) ignored.", dto.AgentId);
             return false;
@@ -223,8 +223,7 @@ public sealed class ConfigStore
         _localReadUtc = DateTime.UtcNow;
         try
         {
-            var path = AgentPaths.ScheduleFile;
-            var fi = new FileInfo(path);
+            var fi = new FileInfo(AgentPaths.ScheduleFile);
             // A removed file clears all overrides.
             if (!fi.Exists) return _local = new();
             // Never follow a junction/symlink into an arbitrary

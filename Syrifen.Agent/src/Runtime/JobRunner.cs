@@ -39,8 +39,7 @@ public sealed class JobRunner
             if (jobs.Outcome != ApiOutcome.Ok || jobs.Value is null) return;
             foreach (var job in jobs.Value)
             {
-                var started = DateTime.UtcNow;
-                var result = new AgentJobResult { JobId = job.JobId, StartedUtc = started };
+                var result = new AgentJobResult { JobId = job.JobId, StartedUtc = DateTime.UtcNow };
                 // "Completed" only means the collection was scheduled. The module itself runs on a
                 // later scheduler tick.
                 switch (job.JobType)

@@ -25,7 +25,7 @@ public sealed class StatusFile
             State = state;
             Detail = detail;
             // Without an outbox the snapshot reports 0 pending batches and 0 bytes.
-            var (p, b) = outbox?.Stats() ?? (0, 0L);
+            var (pendingBatches, pendingBytes) = outbox?.Stats() ?? (0, 0L);
             var snapshot = new
             {
                 State = state,
@@ -34,8 +34,8 @@ public sealed class StatusFile
                 AgentId,
                 LastHeartbeatUtc,
                 LastUploadUtc,
-                PendingBatches = p,
-                PendingBytes = b,
+                PendingBatches = pendingBatches,
+                PendingBytes = pendingBytes,
                 DataSafe = false,
                 UpdatedUtc = DateTime.UtcNow
             };
