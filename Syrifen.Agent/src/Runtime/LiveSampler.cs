@@ -291,7 +291,7 @@ internal sealed class LiveSampler : IDisposable
         // CpuTime is treated as 100-ns ticks, so the budget is every core for the whole interval.
         // For example, 8 logical processors over 1 s is 80,000,000 ticks; a process that used
         // 20,000,000 shows 25.0%.
-        var cpuBudget = elapsed * 10_000_000.0 * _logical; // CPU-time available across all cores
+        var cpuBudget = elapsed * TimeSpan.TicksPerSecond * _logical; // CPU-time available across all cores
 
         var rows = new List<LiveProc>(procs.Count);
         foreach (var p in procs)
