@@ -226,5 +226,11 @@ public sealed class TrayContext : ApplicationContext
 internal static class Program
 {
     [STAThread]
-    private static void Main() => Application.Run(new TrayContext());
+    private static void Main()
+    {
+        // Disposing the context once the loop ends takes the icon out of the notification area
+        // while the display connection is still open.
+        using var context = new TrayContext();
+        Application.Run(context);
+    }
 }
